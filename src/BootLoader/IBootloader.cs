@@ -70,5 +70,7 @@ namespace BootLoader
         bool ReadNvrByte(short address, out byte NvrByte);
         bool WriteNvrByte(byte[] address, byte[] NvrByte);
         bool WriteNvrByte(short address, byte NvrByte);
+        uint ResetBootloader();
+        uint EasyBootCommand(BootloaderBase.BootCommands CMD, byte length, byte[] address, byte[] data, ref byte[] dataout, bool SuppressRead);
     }
 }

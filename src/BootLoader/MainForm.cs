@@ -10,6 +10,7 @@ using System.Diagnostics;
 using System.ServiceProcess;
 using System.CodeDom.Compiler;
 using Scripting;
+using Termie;
 
 namespace BootLoader
 {
@@ -1959,7 +1960,7 @@ namespace BootLoader
             {
                 uint Response;
                 byte[] DataIn = new byte[3]{ (byte)0x00, (byte)(Address/256),(byte)Address};
-                Response = booti.EasyBootCommand(BootloaderBase.BootCommands.BootReadMemoryEnum, (byte)Data.Length, DataIn, null, ref EasyBootResponseData, false);
+                Response = booti.EasyBootCommand(BootloaderBase.BootCommands.READ_EEDATA, (byte)Data.Length, DataIn, null, ref EasyBootResponseData, false);
                 if (Response == 0x01)
                 {
                     NvrByte = EasyBootResponseData[0];

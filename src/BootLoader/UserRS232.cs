@@ -10,7 +10,6 @@ using System;
 using System.Windows.Forms;
 using System.IO.Ports;
 using System.Net.Sockets;
-using Rsv274;
 
 
 namespace BootLoader

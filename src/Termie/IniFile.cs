@@ -27,6 +27,16 @@ namespace Termie
             path = INIPath;
         }
 
+        public void IniWriteValue(string Section, string Key, string Value)
+        {
+            WriteValue(Section, Key, Value);
+        }
+
+        public string IniReadValue(string Section, string Key)
+        {
+            return ReadValue(Section, Key, "");
+        }
+
         public void WriteValue(string Section, string Key, string Value)
         {
             WritePrivateProfileString(Section, Key, Value, path);
