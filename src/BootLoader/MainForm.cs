@@ -3010,6 +3010,7 @@ namespace BootLoader
             this.tbxMain.ScrollBars = System.Windows.Forms.ScrollBars.Vertical;
             this.tbxMain.Size = new System.Drawing.Size(22, 45);
             this.tbxMain.TabIndex = 38;
+            this.tbxMain.WordWrap = false;
             // 
             // lblMessage
             // 
