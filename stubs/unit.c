@@ -11,6 +11,7 @@
 #define PARTNUMBER_ADDR 0x5FF8
 #define NVRID_ADDR 0xF0
 #define MASK 0x19
+#define BOOT_BLOCK 0x400 /* the bootloader's own flash, which it never overwrites */
 
 static unsigned char flash[FLASH_SIZE], eeprom[EEPROM_SIZE], idlocs[16], config[16], ram[256];
 static int initialized, mode = UNIT_USER, password_ok, slave;
@@ -136,11 +137,11 @@ int unit_boot(const unsigned char *pkt, int ndata, unsigned char *reply)
         }
         memory = memory_at(address, ndata, pkt[0] == 0x05);
         if (!memory) return -1;
-        memcpy(memory, pkt + 5, ndata);
+        if (pkt[0] == 0x05 || address >= BOOT_BLOCK) memcpy(memory, pkt + 5, ndata);
         return 2;
     case 0x03: /* ERASE_FLASH: the block holding the address */
         if (address >= FLASH_SIZE) return -1;
-        memset(flash + address - address % ERASE_BLOCK, 0xFF, ERASE_BLOCK);
+        if (address >= BOOT_BLOCK) memset(flash + address - address % ERASE_BLOCK, 0xFF, ERASE_BLOCK);
         return 2;
     case 0xFF: case 0x0F: /* RESET */
         slave = 0;
