@@ -14,7 +14,7 @@
 #define BOOT_BLOCK 0x400 /* the bootloader's own flash, which it never overwrites */
 
 static unsigned char flash[FLASH_SIZE], eeprom[EEPROM_SIZE], idlocs[16], config[16], ram[256];
-static int initialized, mode = UNIT_USER, password_ok, slave;
+static int initialized, mode = UNIT_USER, password_ok, slave, power_mode = 0x06;
 static unsigned generation = 1, nvr_address, ram_address;
 
 static void init(void)
@@ -39,6 +39,7 @@ static void set_mode(int m)
 }
 
 int unit_mode(void) { init(); return mode; }
+void UnitPowerMode(int code) { power_mode = code; }
 unsigned unit_generation(void) { init(); return generation; }
 
 int unit_get_report(int id, unsigned char *data)
@@ -50,7 +51,7 @@ int unit_get_report(int id, unsigned char *data)
     case 194: /* part number, last byte first */
         for (i = 0; i < 4; i++) data[i] = flash[PARTNUMBER_ADDR + 3 - i] ^ MASK;
         return 4;
-    case 0x51: data[0] = 0x06; return 1; /* standby */
+    case 0x51: data[0] = (unsigned char)power_mode; return 1;
     case 0x96: data[0] = eeprom[nvr_address % EEPROM_SIZE]; return 1;
     case 0x98: data[0] = ram[ram_address % sizeof ram]; return 1;
     case 0xB4:

@@ -9,6 +9,9 @@
 enum { UNIT_USER = 0, UNIT_BOOT = 1 };
 
 int unit_mode(void);
+/* What report 0x51 says the unit runs on: 0x06 standby (the start), 0x00 line, 0x01 battery.
+ * Exported for the tests, which stand in for someone pulling the AC plug. */
+void UnitPowerMode(int code);
 /* Grows on every mode change: a connection made before it is to a device that has gone. */
 unsigned unit_generation(void);
 /* User-mode report: fills data, returns its byte count, or -1 when the report is refused. */

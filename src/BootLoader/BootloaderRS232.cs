@@ -191,11 +191,11 @@ namespace BootLoader
             NvrByte = 0;
 
             // Setup Address
-            Address[0] = (byte)(address & 0xFF);
-            // This splits the 16-bit address: 0x0123 gives {0x23,0x01,0x00}, low byte first. A
+            Address[0] = 0x00;
+            // This splits the 16-bit address: 0x0123 gives {0x00,0x01,0x23}, upper byte first. A
             // negative short wraps the high byte.
             Address[1] = (byte)(address / 0x100);
-            Address[2] = 0x00;
+            Address[2] = (byte)(address & 0xFF);
 
             return (ReadNvrByte(Address, ref NvrByte));
         }
@@ -242,9 +242,9 @@ namespace BootLoader
             byte[] NVRDataByte = new byte[1];
 
             // Setup Address
-            Address[0] = (byte)(address & 0xFF);
+            Address[0] = 0x00;
             Address[1] = (byte)(address / 0x100);
-            Address[2] = 0x00;
+            Address[2] = (byte)(address & 0xFF);
 
             // Setup NVRDataByte
             NVRDataByte[0] = NvrByte;
@@ -432,9 +432,9 @@ namespace BootLoader
                     EasyData = new byte[3 + data.Length];
                 }
 
-                // The address goes out high byte first. Callers store it low byte first in
-                // address[0..2], so a 0x001234 address arrives as {34,12,00} and is sent as 00 12
-                // 34.
+                // The address goes out low byte first. Callers store it upper byte first in
+                // address[0..2], so a 0x001234 address arrives as {00,12,34} and is sent as 34 12
+                // 00.
                 EasyData[0] = address[2];
                 EasyData[1] = address[1];
                 EasyData[2] = address[0];

@@ -290,8 +290,6 @@ namespace BootLoader
                     hexStringData = "";
                     Open();
                     DiscardInBuffer();
-                    // we want to set this to the max because we know the length we are receiving
-                    ReceivedBytesThreshold = 256;
                     Write(sendBytes, 0, sendBytes.Length);
                     Debug.WriteLine("BaseSendGetRS232Hex sent: " + myUtils.ByteArrayToHexString(sendBytes));
                     int result = BlockingRead(bufferBytes, 0, bufferBytes.Length, myCommTimeout);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -33,6 +34,24 @@ namespace BootLoader.Tests
             App.BootMode(Image);
             Assert.Equal("Bootloader version: 1.10", App.Ui(() => App.Form.lblBootloaderVersion.Text));
             Assert.Matches("^NVR ID=.{8}$", App.Ui(() => App.Form.lblNvrId.Text));
+        }
+
+        [DllImport("kernel32")]
+        static extern void UnitPowerMode(int code);
+
+        [Fact]
+        public void BootloadModeIsRefusedOnBatteryAndLine()
+        {
+            foreach (int mode in new[] { 0x01, 0x00 })
+            {
+                App.UserMode(Image);
+                UnitPowerMode(mode);
+                App.Ui(() => App.Form.btnEnterBootload_Click(null, null));
+                UnitPowerMode(0x06);
+                Assert.StartsWith("Device found", App.Status);
+            }
+            Assert.Contains("Firmware cannot be upgraded while unit is on battery mode.  Plug unit into AC and retry.", App.Messages);
+            Assert.Contains("Firmware cannot be upgraded while unit is in line mode.  Press on/off button and retry.", App.Messages);
         }
 
         [Fact]
