@@ -24,6 +24,8 @@ namespace BootLoader.Tests
         {
             App.Ui(() => App.Form.btnRead_Click(null, null));
             Assert.True(App.WaitFor(() => App.Message.StartsWith("Read ")), App.Message);
+            // Showing what was read reopens the image and so finds the unit again.
+            Assert.True(App.WaitFor(() => App.Status == "Ready."), App.Status);
         }
 
         [Fact]
