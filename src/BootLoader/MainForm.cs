@@ -2757,6 +2757,9 @@ namespace BootLoader
                     {
                         Scripting.frmScript fs = new Scripting.frmScript(Compiler, ScriptFilePath);
                         fs.ShowDialog();
+                        // A script saved in the editor is loaded again.
+                        if (new FileInfo(ScriptFilePath).LastWriteTimeUtc != ScriptLastWrite)
+                            LoadScript(ScriptFilePath);
                     }
 
                 }

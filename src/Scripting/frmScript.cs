@@ -27,6 +27,7 @@ namespace Scripting
             txtScript.ScrollBars = ScrollBars.Both;
             txtScript.WordWrap = false;
             txtScript.AcceptsTab = true;
+            txtScript.MaxLength = int.MaxValue;
             txtScript.Font = new Font(FontFamily.GenericMonospace, 9F);
             txtScript.Dock = DockStyle.Fill;
             txtScript.Text = File.ReadAllText(path);

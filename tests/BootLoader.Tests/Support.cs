@@ -180,13 +180,24 @@ namespace BootLoader.Tests
             Assert.True(WaitFor(() => Status == "Ready."), Status);
         }
 
+        /// <summary>The log file of the last Run.</summary>
+        public static string Log = "";
+
         /// <summary>Runs the program as its users start it and answers its message boxes.</summary>
         public static int Run(params string[] args)
         {
-            Process p = Process.Start(new ProcessStartInfo("mono", Path.Combine(Dir, "BootLoader.exe") + " " + string.Join(" ", args)) { UseShellExecute = false, WorkingDirectory = Dir });
+            // The program finds its settings and log from its own path lowercased.
+            string dir = Dir;
+            if (dir != dir.ToLower())
+            {
+                dir = Path.Combine(Path.GetTempPath(), "bootloader-tests");
+                Process.Start("cp", "-a " + Dir + "/. " + dir).WaitForExit();
+            }
+            Process p = Process.Start(new ProcessStartInfo("mono", Path.Combine(dir, "BootLoader.exe") + " " + string.Join(" ", args)) { UseShellExecute = false, WorkingDirectory = dir });
             for (int i = 0; i < 60 && !p.WaitForExit(1000); i++)
                 Process.Start(new ProcessStartInfo("xdotool", "key Return") { UseShellExecute = false }).WaitForExit();
             if (!p.HasExited) p.Kill();
+            Log = File.Exists(Path.Combine(dir, "bootloader.log")) ? File.ReadAllText(Path.Combine(dir, "bootloader.log")) : "";
             return p.ExitCode;
         }
     }
