@@ -4,9 +4,16 @@
  * of unit.c on it: UserRS232's report packets in user mode, BootloaderRS232's STX STX / DLE / ETX
  * frames in bootload mode.
  *
- *   serialunit PORT [FOLDER]
+ * With -snmp it stands in for the SNMP card in front of the unit instead: a console that asks for
+ * a login name and a password (any non-empty login is taken), then shows its "$ " prompt and
+ * answers "passsetbaud N" and "PASSTHROUGH <hex> <timeout>": the command line echoed, the unit's
+ * reply bytes as hex text (or "No reply"), CR LF and the prompt. The packets inside reach the unit
+ * exactly as on a direct line.
+ *
+ *   serialunit [-snmp] PORT [FOLDER]
  */
 #define _GNU_SOURCE
+#include <ctype.h>
 #include <fcntl.h>
 #include <signal.h>
 #include <stdio.h>
@@ -23,6 +30,20 @@
 static char link_path[4096];
 static unsigned char in[4096];
 static int in_length;
+/* Where the unit's replies go: the line, or (behind the card) a buffer. */
+static int line_fd;
+static unsigned char captured[4096];
+static int capturing, captured_length;
+
+static void emit(const unsigned char *bytes, int n)
+{
+    if (!capturing) {
+        if (write(line_fd, bytes, n) < 0) perror("write");
+    } else if (captured_length + n <= (int)sizeof captured) {
+        memcpy(captured + captured_length, bytes, n);
+        captured_length += n;
+    }
+}
 
 static void remove_link(int sig)
 {
@@ -37,7 +58,7 @@ static void consume(int n)
 }
 
 /* A report packet {0x7E, level, size, ID, data, checksum}: level 3 asks, 4 sets. */
-static int user_packet(int fd)
+static int user_packet(void)
 {
     unsigned char reply[80], data[64];
     int size, total, i, sum = 0, n = 0;
@@ -60,7 +81,7 @@ static int user_packet(int fd)
         if (n > 0) {
             for (i = 0, sum = 0; i < n; i++) sum += reply[i];
             reply[n++] = (unsigned char)sum;
-            if (write(fd, reply, n) < 0) perror("write");
+            emit(reply, n);
         }
     }
     consume(total);
@@ -68,7 +89,7 @@ static int user_packet(int fd)
 }
 
 /* A bootloader frame: STX STX, payload and checksum with DLE before 04/05/0F, ETX. */
-static int boot_frame(int fd)
+static int boot_frame(void)
 {
     unsigned char packet[600], reply[600], out[1300];
     int i, n = 0, sum = 0, length, o = 0;
@@ -98,16 +119,62 @@ static int boot_frame(int fd)
         out[o++] = b;
     }
     out[o++] = ETX;
-    if (write(fd, out, o) < 0) perror("write");
+    emit(out, o);
     return 1;
+}
+
+static void unit_bytes(void)
+{
+    while (unit_mode() == UNIT_USER ? user_packet() : boot_frame()) ;
+    if (in_length == (int)sizeof in) in_length = 0;
+}
+
+static void say(const char *text)
+{
+    if (write(line_fd, text, strlen(text)) < 0) perror("write");
+}
+
+/* One console line of the card, without its CR. */
+static void card_line(char *line)
+{
+    static int state; /* 0 asks the login name, 1 the password, 2 logged in */
+    char hex[8200];
+    int i, n = 0;
+    if (state < 2) {
+        if (state == 0 && *line) { say(line); say("\r\nPassword: "); state = 1; }
+        else if (state == 1 && *line) { say("\r\n\r\n$ "); state = 2; }
+        else { say("\r\nlogin: "); state = 0; }
+        return;
+    }
+    say(line);
+    say("\r\n");
+    if (strncmp(line, "PASSTHROUGH ", 12) == 0) {
+        in_length = 0;
+        for (i = 12; isxdigit((unsigned char)line[i]) && isxdigit((unsigned char)line[i + 1]) && in_length < (int)sizeof in; i += 2) {
+            char pair[3] = { line[i], line[i + 1], 0 };
+            in[in_length++] = (unsigned char)strtol(pair, 0, 16);
+        }
+        capturing = 1;
+        captured_length = 0;
+        unit_bytes();
+        capturing = 0;
+        for (i = 0; i < captured_length; i++) n += sprintf(hex + n, "%02X", captured[i]);
+        say(captured_length ? hex : "No reply");
+    } else if (strncmp(line, "passsetbaud ", 12) == 0) say("OK");
+    else if (*line) say("Unknown command");
+    say("\r\n$ ");
 }
 
 int main(int argc, char **argv)
 {
     struct termios raw;
-    int master, slave;
+    int master, slave, card = argc > 1 && strcmp(argv[1], "-snmp") == 0;
+    static char line[8200];
+    int line_length = 0;
+    argv += card;
+    argc -= card;
     if (argc < 2) {
-        fprintf(stderr, "usage: %s PORT [FOLDER]\n", argv[0]);
+        fprintf(stderr, "usage: %s [-snmp] PORT [FOLDER]\n", argv[0]);
         return 2;
     }
     master = posix_openpt(O_RDWR | O_NOCTTY);
@@ -122,13 +189,24 @@ int main(int argc, char **argv)
     if (symlink(ptsname(master), link_path)) { perror(link_path); return 1; }
     signal(SIGINT, remove_link);
     signal(SIGTERM, remove_link);
-    printf("unit on %s (%s)\n", link_path, ptsname(master));
+    printf("%s on %s (%s)\n", card ? "SNMP card" : "unit", link_path, ptsname(master));
     fflush(stdout);
+    line_fd = master;
     for (;;) {
-        ssize_t got = read(master, in + in_length, sizeof in - in_length);
-        if (got <= 0) { usleep(10000); continue; }
-        in_length += got;
-        while (unit_mode() == UNIT_USER ? user_packet(master) : boot_frame(master)) ;
-        if (in_length == (int)sizeof in) in_length = 0;
+        unsigned char c;
+        ssize_t got;
+        if (!card) {
+            got = read(master, in + in_length, sizeof in - in_length);
+            if (got <= 0) { usleep(10000); continue; }
+            in_length += got;
+            unit_bytes();
+            continue;
+        }
+        if (read(master, &c, 1) <= 0) { usleep(10000); continue; }
+        if (c == '\r') {
+            line[line_length] = 0;
+            card_line(line);
+            line_length = 0;
+        } else if (c != '\n' && line_length < (int)sizeof line - 1) line[line_length++] = (char)c;
     }
 }

@@ -125,7 +125,7 @@ namespace BootLoader.Tests
         }
 
         /// <summary>A pseudo-terminal linked at a COM path that answers each request with Reply.</summary>
-        sealed class Pty : IDisposable
+        internal sealed class Pty : IDisposable
         {
             [DllImport("libc")] static extern int posix_openpt(int flags);
             [DllImport("libc")] static extern int grantpt(int fd);
