@@ -14,15 +14,7 @@ namespace BootLoader.Tests
     public class Rs232Tests
     {
         static readonly string Image = Hex.Image("rs232.hex", new[] { 0xAB, 0xCD, 0x00, 0x01 }, Hex.RS232, 1, Hex.USB, 0, Hex.Slave, 1);
-        static readonly Process Unit = StartUnit();
-
-        static Process StartUnit()
-        {
-            Process unit = Process.Start(new ProcessStartInfo(Path.Combine(App.Dir, "serialunit"), "7 " + App.Dir) { UseShellExecute = false, RedirectStandardOutput = true });
-            unit.StandardOutput.ReadLine();
-            AppDomain.CurrentDomain.ProcessExit += delegate { unit.Kill(); };
-            return unit;
-        }
+        static readonly Process Unit = App.StartSerialUnit("7");
 
         static void Rs232()
         {

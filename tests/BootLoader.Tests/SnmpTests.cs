@@ -14,15 +14,7 @@ namespace BootLoader.Tests
     /// </summary>
     public class SnmpTests
     {
-        static readonly Process Card = StartCard();
-
-        static Process StartCard()
-        {
-            Process card = Process.Start(new ProcessStartInfo(Path.Combine(App.Dir, "serialunit"), "-snmp 5 " + App.Dir) { UseShellExecute = false, RedirectStandardOutput = true });
-            card.StandardOutput.ReadLine();
-            AppDomain.CurrentDomain.ProcessExit += delegate { card.Kill(); };
-            return card;
-        }
+        static readonly Process Card = App.StartSerialUnit("-snmp 5");
 
         // Lets the terminal run until it closes itself, or for at most ten seconds.
         static readonly Action<Form> RunTerminal = f =>

@@ -180,6 +180,15 @@ namespace BootLoader.Tests
             Assert.True(WaitFor(() => Status == "Ready."), Status);
         }
 
+        /// <summary>Starts the serial stand-in (serialunit) with its COM link in the tests' folder.</summary>
+        public static Process StartSerialUnit(string args)
+        {
+            Process unit = Process.Start(new ProcessStartInfo(Path.Combine(Dir, "serialunit"), args + " " + Dir) { UseShellExecute = false, RedirectStandardOutput = true });
+            unit.StandardOutput.ReadLine();
+            AppDomain.CurrentDomain.ProcessExit += delegate { unit.Kill(); };
+            return unit;
+        }
+
         /// <summary>The log file of the last Run.</summary>
         public static string Log = "";
 
