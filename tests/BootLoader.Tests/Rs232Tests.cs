@@ -40,7 +40,7 @@ namespace BootLoader.Tests
         {
             Rs232();
             // Only 0x400 to 0x7FF is written, which keeps the test short.
-            App.BootMode(Hex.Image("rs232short.hex", new[] { 1, 2, 3, 4 }, Hex.RS232, 1, Hex.USB, 0, 3, 0x7FF));
+            App.BootMode(Hex.Image("rs232short.hex", new[] { 1, 2, 3, 4 }, Hex.RS232, 1, Hex.USB, 0, Hex.EndProgMemory, 0x7FF));
             App.Ui(() => App.Form.btnWrite_Click(null, null));
             Assert.True(App.WaitFor(() => App.Message.StartsWith("Write "), 120000), App.Message);
             Assert.Equal("Write Complete", App.Message);

@@ -44,7 +44,7 @@ namespace BootLoader.Tests
             Assert.True(Passthrough);
             try
             {
-                App.BootMode(Hex.Image("snmp.hex", new[] { 0x55, 0x66, 0x77, 0x88 }, Hex.RS232, 1, Hex.USB, 0, 3, 0x5FFF, Hex.StartProgMem, 0x5F00));
+                App.BootMode(Hex.Image("snmp.hex", new[] { 0x55, 0x66, 0x77, 0x88 }, Hex.RS232, 1, Hex.USB, 0, Hex.EndProgMemory, 0x5FFF, Hex.StartProgMem, 0x5F00));
                 App.Ui(() => App.Form.btnWrite_Click(null, null));
                 Assert.True(App.WaitFor(() => App.Message.StartsWith("Write "), 60000), App.Message);
                 Assert.Equal("Write Complete", App.Message);

@@ -53,7 +53,7 @@ namespace BootLoader.Tests
 
         // Boot info table IDs
         public const int RS232 = 18, USB = 19, Slave = 20, DisplayNVRID = 28, NVRIDAddress = 29, NVRIDBytes = 30;
-        public const int StartProgMem = 2, StartNonErase = 6, EndNonErase = 7;
+        public const int StartProgMem = 2, EndProgMemory = 3, StartNonErase = 6, EndNonErase = 7;
 
         public static string UsbImage(string name, params int[] partnumber)
         {
