@@ -186,10 +186,10 @@ namespace BootLoader
                     MainForm.mfref.AccessFormMarshal("pgb1.Value", (i - OrgAddr).ToString(), Color.Black);
                 }
                 bool SendPacket;
-                // A protected range is skipped unless EEPROM writing is on; the emulated EEPROM
-                // range then follows the EEPROM checkbox, and everything else is sent unless
-                // program memory is loaded but not selected.
-                if (!vpic.WriteEEPROM && vpic.BootSegs.GetNamedItem("StartNonErase").Enabled &&
+                // The protected range, which Erase never blanks, is skipped; the emulated EEPROM
+                // range then follows the EEPROM checkbox, and everything else is sent when
+                // program memory is loaded and selected.
+                if (vpic.BootSegs.GetNamedItem("StartNonErase").Enabled &&
                     ((i >= vpic.BootSegs.GetNamedItem("StartNonErase").Value) && (i <= vpic.BootSegs.GetNamedItem("EndNonErase").Value)))
                 {
                     SendPacket = false;
@@ -201,7 +201,7 @@ namespace BootLoader
                 }
                 else
                 {
-                    SendPacket = !((vpic.ProgMem != null) && (!vpic.WriteProgMem));
+                    SendPacket = (vpic.ProgMem != null) && vpic.WriteProgMem;
                 }
                 if (SendPacket)
                 {
@@ -601,8 +601,7 @@ namespace BootLoader
                     {
                         addr = (address[0] * 0x10000) + (address[1] * 0x100) + (address[2]);
                         // The ignore region applies only when the packet's end address falls
-                        // inside it; bytes outside the region must still match, though the result
-                        // is then forced to 1 either way.
+                        // inside it; bytes outside the region must still match.
                         if (IgnoreRegion.Enabled && addr + data.Length >= IgnoreRegion.StartAddress && addr + data.Length <= IgnoreRegion.EndAddress) // check to see if part verification failure is in the ignore region (ie we are writing the e2 config bits)
                         {
                             for (int j = 0; j < data.Length; j++)   // deal with intersection of ignore region and data 
@@ -616,6 +615,7 @@ namespace BootLoader
                                         Status = 5; // Verification error
                                 }
                             }
+                            if (Status == 5) continue;
                             done = true;
                             Status = 1;
                             break;                              // data is bad but in the ignore region                   

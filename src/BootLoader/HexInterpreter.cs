@@ -12,7 +12,7 @@ namespace BootLoader
     {
         /// <summary>
         /// Upper 16 bits of the address from the last type-04 record. Only the low byte of that
-        /// value is kept, and it persists between reads.
+        /// value is kept; each pass starts at segment 0.
         /// </summary>
         byte AddressMSB = 0;
         int IntAddress;
@@ -38,6 +38,7 @@ namespace BootLoader
             hexread = new StreamReader(FileName);
             pic.ClearPIC();
             IsValid = true;
+            AddressMSB = 0;
             HexLine TempLine = new HexLine(hexread.ReadLine());
             if (!TempLine.IsValid())
             {
@@ -104,6 +105,7 @@ namespace BootLoader
             hexread = new StreamReader(FileName);
             // Resetting IsValid here drops any error flagged on later lines of the first pass.
             IsValid = true;
+            AddressMSB = 0;
             TempLine = new HexLine(hexread.ReadLine());
             if (!TempLine.IsValid())
             {
@@ -267,7 +269,7 @@ namespace BootLoader
                 hexread.Close();
                 return 0;
             }
-            if (Line.Substring(0,1) != "N")
+            if (!Line.StartsWith("N"))
             {
                 System.Windows.Forms.MessageBox.Show("Not a valid NVR file");
                 IsValid = false;
@@ -278,6 +280,8 @@ namespace BootLoader
             {
                 Line = hexread.ReadLine();
                 String[] LineTokens = Line.Split('\t');
+                // Empty lines and lines with fewer than three fields are skipped.
+                if (LineTokens.Length < 3) continue;
                 for (int i = 0; i < LineTokens.Length; i++)
                 {
                     LineTokens[i] = LineTokens[i].Replace("\t", "");
@@ -287,17 +291,16 @@ namespace BootLoader
                 int.TryParse(LineTokens[1], out lo);
                 int.TryParse(LineTokens[2], out data);
                 int address = (hi * 256) + lo;
-                if (pic.BootSegs.GetNamedItem("StartEmulatedEEPROM").Enabled)
-                {
-                    // Emulated EEPROM is also written into flash, XORed with 0x19. This happens
-                    // before the range check below.
-                    pic.ProgMem[address + pic.BootSegs.GetNamedItem("StartEmulatedEEPROM").Value] = (byte)(data ^ 0x19);
-                }
                 if (address >= pic.EEPROM.Length)
                 {
                     System.Windows.Forms.MessageBox.Show("Error: Imported NVR file contains more NVR data than the bootinfo table indicates the unit has.");
                     hexread.Close();
                     return 0;
+                }
+                if (pic.BootSegs.GetNamedItem("StartEmulatedEEPROM").Enabled)
+                {
+                    // Emulated EEPROM is also written into flash, XORed with 0x19.
+                    pic.ProgMem[address + pic.BootSegs.GetNamedItem("StartEmulatedEEPROM").Value] = (byte)(data ^ 0x19);
                 }
                 pic.EEPROM[address] = (byte)data;
             }

@@ -64,7 +64,7 @@ namespace BootLoader
             ByteLine = HexEncoding.GetBytes(line.Substring(1, line.Length - 1), out Discarded);
             if (ByteLine.Length < 4) return;
             Length = (Byte)ByteLine[0];
-            if (ByteLine.Length < Length + 4) return;
+            if (ByteLine.Length < Length + 5) return;
             Address[0] = (Byte)ByteLine[1];
             Address[1] = (Byte)ByteLine[2];
             Type = (Byte)ByteLine[3];

@@ -160,7 +160,10 @@ namespace BootLoader
                     //Convert the string to hex
                     byte[] myPacketBytes = myUtils.HexStringToByteArray(hexStringData);
                     if (myPacketBytes == null)
+                    {
+                        Close();
                         return false;
+                    }
                     //Set the data and length to send
                     int myLength = myPacketBytes.Length;
 
@@ -182,6 +185,7 @@ namespace BootLoader
                 catch (Exception e)
                 {
                     Console.WriteLine("Error attempting to connect:" + e.Message);
+                    Close();
                     return false;
                 }
             }
@@ -305,7 +309,7 @@ namespace BootLoader
                     hexStringData = myUtils.ByteArrayToHexString(bufferBytes);
                     Debug.WriteLine("BaseSendGetRS232Hex received: " + hexStringData);
 
-                    IsConversionGood = true;
+                    IsConversionGood = (result > 0);
                 }
                 catch (Exception exc)
                 {
@@ -319,9 +323,8 @@ namespace BootLoader
             {
                 Close();
             }
-            // This is reached after the catch block as well, so callers get true even when an
-            // exception cleared hexStringData.
-            return true;
+            // False after an exception or when no reply arrived.
+            return IsConversionGood;
         }
 
     }

@@ -33,7 +33,7 @@ namespace BootLoader
 
         public VirtualPIC(ChipType chip)
         {
-            // The chip argument is not stored; Chip stays at its default.
+            Chip = chip;
             ClearPIC();
         }
         public void ClearPIC()

@@ -104,6 +104,8 @@ namespace BootLoader.Tests
             {
                 Assert.False(user.GetReport(0x51, out value));
                 Assert.Equal("-1", value);
+                string data = "08";
+                Assert.False(port.SendGetRs232Hex("COM8", "2400", 200, ref data));
                 foreach (string reply in new[] { "7E04025106DB", "7E05025206DD", "7E0502510600" })
                 {
                     pty.Reply = reply;

@@ -53,7 +53,8 @@ namespace BootLoader.Tests
 
         // Boot info table IDs
         public const int RS232 = 18, USB = 19, Slave = 20, DisplayNVRID = 28, NVRIDAddress = 29, NVRIDBytes = 30;
-        public const int StartProgMem = 2, EndProgMemory = 3, StartNonErase = 6, EndNonErase = 7;
+        public const int StartProgMem = 2, EndProgMemory = 3, StartEmulatedEEPROM = 4, StartNonErase = 6, EndNonErase = 7;
+        public const int ConfigBytesAddress = 26, ConfigBytesInFlash = 27;
 
         public static string UsbImage(string name, params int[] partnumber)
         {

@@ -54,6 +54,11 @@ namespace BootLoader.Tests
             }
             Assert.Contains("Firmware cannot be upgraded while unit is on battery mode.  Plug unit into AC and retry.", App.Messages);
             Assert.Contains("Firmware cannot be upgraded while unit is in line mode.  Press on/off button and retry.", App.Messages);
+            // The poller runs again after a refusal and notices the unit leave user mode.
+            hid_interface other = new hid_interface(new List<ushort>(), new List<ushort> { 0x09AE }, false, App.Form);
+            Assert.True(other.FindUSBDevice());
+            other.EnterBootloadMode(false);
+            Assert.True(App.WaitFor(() => App.Status == "Ready."), App.Status);
         }
 
         [Fact]
@@ -83,7 +88,8 @@ namespace BootLoader.Tests
         [Fact]
         public void AVerifyMismatchFailsTheWrite()
         {
-            // The unit's bootloader never overwrites its own block below 0x400.
+            // The unit's bootloader never overwrites its own block below 0x400. The second image's
+            // packet ends in the config ignore region, but its mismatch lies before it.
             string path = Hex.Image("boot.hex", new[] { 1, 2, 3, 4 }, Hex.USB, 1, Hex.RS232, 0, Hex.StartProgMem, 0);
             List<string> lines = File.ReadAllLines(path).ToList();
             lines.Insert(1, Hex.Record(0x0000, 0, 0x12, 0x34));
@@ -92,6 +98,13 @@ namespace BootLoader.Tests
             Write(path);
             Assert.Equal("Write Failed Mismatch.", App.Message);
             Assert.True(App.WaitFor(() => App.DialogsSeen.Contains("StatusForm:FAIL|OK")));
+
+            path = Hex.Image("ignore.hex", new[] { 1, 2, 3, 4 }, Hex.USB, 1, Hex.RS232, 0, Hex.StartProgMem, 0, Hex.ConfigBytesInFlash, 1, Hex.ConfigBytesAddress, 0x3F8);
+            lines = File.ReadAllLines(path).ToList();
+            lines.Insert(1, Hex.Record(0x03F0, 0, 0x12, 0x34));
+            File.WriteAllLines(path, lines);
+            Write(path);
+            Assert.Equal("Write Failed Mismatch.", App.Message);
         }
 
         [Fact]
@@ -104,6 +117,36 @@ namespace BootLoader.Tests
             Read();
             Assert.Contains("[00400]00 07 0E 15", App.Memory);
             Assert.Contains("[00440]FF FF FF FF", App.Memory);
+
+            // Writing the NVR as well still leaves the range alone.
+            string path = Hex.Image("nonerase2.hex", new[] { 1, 2, 3, 4 }, Hex.USB, 1, Hex.RS232, 0, Hex.StartNonErase, 0x400, Hex.EndNonErase, 0x43F);
+            List<string> lines = File.ReadAllLines(path).ToList();
+            lines[1] = Hex.Record(0x0400, 0, 0x55, 0x55, 0x55, 0x55);
+            File.WriteAllLines(path, lines);
+            App.Ui(() => App.Form.cbxEEPROM.Checked = true);
+            Write(path);
+            Assert.Equal("Write Complete", App.Message);
+            Read();
+            Assert.Contains("[00400]00 07 0E 15", App.Memory);
+        }
+
+        [Fact]
+        public void AnImageWithoutProgramMemoryWritesOnlyItsNvr()
+        {
+            App.BootMode(Image);
+            VirtualPIC pic = new VirtualPIC(VirtualPIC.ChipType.PIC18F4455);
+            new HexInterpreter(Image).ReadHEX(pic);
+            pic.ProgMem = null;
+            pic.WriteEEPROM = true;
+            App.Ui(() => { App.Form.cbxProgram.Checked = false; App.Form.tsStopDeviceConnectionThread(); });
+            try
+            {
+                Assert.Equal(1u, App.Form.booti.Write(ref pic));
+            }
+            finally
+            {
+                App.Ui(() => { App.Form.cbxProgram.Checked = true; App.Form.tsStartDeviceConnectionThread(); });
+            }
         }
 
         [Fact]
