@@ -1433,9 +1433,8 @@ namespace BootLoader
                 hexint = new HexInterpreter(ofd.FileName);
                 VirtualPIC vpictemp = vpic;
                 hexint.WriteNVRFile(vpictemp);
+                lblMessage.Text = "NVR file saved";
             }
-
-            lblMessage.Text = "NVR file saved";
         }
 
         public void btnOpenHEX_Click(object sender, EventArgs e)
@@ -1846,7 +1845,7 @@ namespace BootLoader
                             {
                                 MessageBox.Show("Firmware cannot be upgraded while unit is on battery mode.  Plug unit into AC and retry.");
                             }
-                            // This early return leaves the poller stopped.
+                            tsStartDeviceConnectionThread();
                             return;
                         }
 
@@ -1856,6 +1855,7 @@ namespace BootLoader
                             {
                                 MessageBox.Show("Firmware cannot be upgraded while unit is in line mode.  Press on/off button and retry.");
                             }
+                            tsStartDeviceConnectionThread();
                             return;
                         }
 
@@ -2189,9 +2189,9 @@ namespace BootLoader
             // The label reports whether the entered text was a valid number. It does not report
             // whether the slave connection succeeded.
             address = myUtils.StringToInt(InputAddress, out AddressTest);
-            tsConnectToSlave(address);
             if (AddressTest == true)
             {
+                tsConnectToSlave(address);
                 lblMessage.Text = "Sent Connect To Slave command.";
             }
             else
@@ -2255,7 +2255,7 @@ namespace BootLoader
                     case "pgb1.Minimum":
                         if (int.TryParse(formText, out Value))
                             pgb1.Minimum = Convert.ToInt32(formText);
-                        else pgb1.Minimum = 100;
+                        else pgb1.Minimum = 0;
                         break;
                     case "pgb1.Maximum":
                         if (int.TryParse(formText, out Value))

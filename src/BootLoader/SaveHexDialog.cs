@@ -67,10 +67,11 @@ namespace BootLoader
             {
                 if (grdBootInfoTable.Rows[j].Cells[0].Value == null) continue;
                 i = myUtils.StringToInt(grdBootInfoTable.Rows[j].Cells[0].Value.ToString(), out rowOk);
-                // A bad ID only clears noErr; the row is still written back, so earlier and later
+                // A bad or unknown ID only clears noErr and skips its row, so earlier and later
                 // rows are saved even when false is returned.
                 if (!rowOk) noErr = false;
                 BootSegments.BootInfoItem biit = pic.BootSegs.GetItemByID(i);
+                if (biit == null) { noErr = false; continue; }
                 biit.ItemID = i;
                 biit.Enabled = false;
                 // The check-box cell may hold null or a non-bool, so only a boxed true enables the
@@ -96,11 +97,11 @@ namespace BootLoader
 
         private void btnOK_Click(object sender, EventArgs e)
         {
-            // Result is set to OK before validation, so it stays OK even when the dialog remains
-            // open after an input error.
-            Result = DialogResult.OK;
+            // Result is set to OK only when the input is saved, so closing the window after an
+            // input error reads as cancelled.
             if (SaveBootInfoToVPic())
             {
+                Result = DialogResult.OK;
                 this.Hide();
             }
             else
