@@ -132,7 +132,7 @@ public class ScriptEngine : IScript
         }
 
         // Retries restart the whole sequence from device detection. Each attempt's exit message is
-        // saved, then cleared so the next attempt does not inherit it.
+        // saved, then cleared so the next attempt does not inherit it; the last one is kept.
         for (int WriteAttempts = 0; WriteAttempts < NumberOfUpgradeRetries + 1; WriteAttempts++)
         {
             AutoWrite(); // (may be false).  This writes firmware and NVR, verifies NVRID, and performs other custom actions.
@@ -141,7 +141,7 @@ public class ScriptEngine : IScript
             if (OperationCompleted == true) break;
             Host.tsLogDebug("Failed upgrade attempt #" + (WriteAttempts + 1).ToString() +
                 ".  Trying again. " + Host.ProgramExitMessage);
-            Host.ProgramExitMessage = "";
+            if (WriteAttempts < NumberOfUpgradeRetries) Host.ProgramExitMessage = "";
         }
 
         RestartPowerAlertSvcs();
@@ -494,12 +494,13 @@ public class ScriptEngine : IScript
         {
             // The connection thread is stopped so it does not interfere with the raw RAM
             // read-modify-write. It is restarted after the 2 second pause that gives the unit time
-            // to act on the flag.
+            // to act on the flag, or at once when the RAM access fails.
             Host.tsStopDeviceConnectionThread();
             Host.tsWritePassword();
             byte RamValue = 0;
             if (!Host.useri.ReadRamByte(20, ref RamValue))
             {
+                Host.tsStartDeviceConnectionThread();
                 Host.ProgramExitWithLog("Failed reading ram", 115);
                 return;
             }
@@ -507,6 +508,7 @@ public class ScriptEngine : IScript
             RamValue |= 0x02;
             if (!Host.useri.WriteRamByte(20, RamValue))
             {
+                Host.tsStartDeviceConnectionThread();
                 Host.ProgramExitWithLog("Failed writing ram", 116);
                 return;
             }
@@ -523,17 +525,14 @@ public class ScriptEngine : IScript
         if (RestartUnitAfterUpgrade)
         {
             Host.tsLogDebug("Restarting unit...");
-            RestartUnit();
+            if (!RestartUnit()) return;
         }
 
         /* failsafe operation: If we don't detect the device before I make the next message box then something might be wrong with the unit. */
-        if (Host.tsWaitTilDeviceFound(Host.DeviceConnectionTimeout, 100))
-        {
-            if (!Host.useri.DeviceDetected)
-            {  // need user device here to test update done successfully.
-                Host.ProgramExitWithLog("Device not detected properly after update process.", 36);
-                return;
-            }
+        if (!Host.tsWaitTilDeviceFound(Host.DeviceConnectionTimeout, 100) || !Host.useri.DeviceDetected)
+        {  // need user device here to test update done successfully.
+            Host.ProgramExitWithLog("Device not detected properly after update process.", 36);
+            return;
         }
 
         Host.tsLogDebug("Device detected properly after update process.");
@@ -954,7 +953,7 @@ public class ScriptEngine : IScript
         }
         WriteCounter = 0;
         // Add the start of text and byte count.
-        Host.vpic.EEPROM[StartNVRAddress] = 0x26;       // start of text marker
+        Host.vpic.EEPROM[StartNVRAddress] = (short)((EndNVRAddress - StartNVRAddress) * 2);       // start of text marker, 38 or 22 as read
         Host.vpic.EEPROM[StartNVRAddress + 1] = 3;      // byte count marker
         for (int c = StartNVRAddress + 2; c <= EndNVRAddress; c++)
         {

@@ -1,6 +1,7 @@
 using System.CodeDom.Compiler;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -36,6 +37,23 @@ namespace BootLoader.Tests
             Assert.Equal(25, App.Run("-ini", "wrongpn.ini", "-useinternalscript", "-programandexit"));
             Assert.Contains("Incompatible partnumber detected.  Partnumber found=12345678", App.Log);
             Assert.DoesNotContain("Writing NVR", App.Log);
+        }
+
+        [Fact]
+        public void ANewSerialNumberKeepsTheShortRecordsHeader()
+        {
+            App.UserMode(Hex.UsbImage("serial.hex", 0xAB, 0xCD, 0x00, 0x01));
+            global::ScriptEngine script = new global::ScriptEngine();
+            typeof(global::ScriptEngine).GetField("Host", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(script, App.Form);
+            App.Dialogs = f =>
+            {
+                f.Controls.OfType<TextBox>().First().Text = "abcdefghijklmnopqr";
+                f.Controls.OfType<Button>().First(b => b.Text == "OK").PerformClick();
+            };
+            // A header of 22 gives a record that ends 11 bytes after it.
+            MethodInfo enter = typeof(global::ScriptEngine).GetMethod("EnterNewSerialNumber", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.True(App.Ui(() => (bool)enter.Invoke(script, new object[] { 16, 16 + 11 })));
+            Assert.Equal(new short[] { 22, 3, 65, 74 }, new[] { App.Form.vpic.EEPROM[16], App.Form.vpic.EEPROM[17], App.Form.vpic.EEPROM[18], App.Form.vpic.EEPROM[27] });
         }
 
         [Fact]

@@ -19,14 +19,14 @@ namespace CommandLine.Utility
             while (i < args.Length)
             {
                 // For each arg
-                if ((args[i][0] == '-') || (args[i][0] == '/'))
+                if (args[i].StartsWith("-") || args[i].StartsWith("/"))
                 {
                     // If argument begins with - or /
                     if (i + 1 < args.Length)
                     {
                         // A following argument that starts with - or / counts as the next switch,
                         // so a value such as "-5" cannot be given.
-                        if ((args[(i + 1)][0] == '-') || (args[(i + 1)][0] == '/'))
+                        if (args[i + 1].StartsWith("-") || args[i + 1].StartsWith("/"))
                         {
                             // begin parameter detected
                             this.parameters.Add(args[i].Substring(1).ToLower(), string.Empty); // add -2 param
