@@ -22,10 +22,6 @@ namespace BootLoader
 
         public enum BootRS232Specials : byte
         {
-            /// <summary>
-            /// These framing values must match the literals used in PacketToDevice, which writes
-            /// them directly.
-            /// </summary>
             STX = 0x0F,
             ETX = 0x04,
             DLE = 0x05
@@ -881,19 +877,19 @@ namespace BootLoader
             if (!UseAmpPacket)
             {
                 bytestowrite = 2;
-                // Serial frame: STX STX, payload with each 0x04/0x05/0x0F preceded by DLE, the
+                // Serial frame: STX STX, payload with each STX/ETX/DLE preceded by DLE, the
                 // checksum (also escaped), then ETX.
-                WriteBuffer[0] = 0x0F;
-                WriteBuffer[1] = 0x0F;
+                WriteBuffer[0] = (byte)BootRS232Specials.STX;
+                WriteBuffer[1] = (byte)BootRS232Specials.STX;
 
                 for (i = 0; i < SendData.Length; i++)
                 {
                     switch (SendData[i])
                     {
-                        case 0x04:
-                        case 0x05:
-                        case 0x0F:
-                            WriteBuffer[bytestowrite] = 0x05;
+                        case (byte)BootRS232Specials.ETX:
+                        case (byte)BootRS232Specials.DLE:
+                        case (byte)BootRS232Specials.STX:
+                            WriteBuffer[bytestowrite] = (byte)BootRS232Specials.DLE;
                             bytestowrite = bytestowrite + 1;
                             break;
                     }
@@ -910,11 +906,11 @@ namespace BootLoader
 
                 switch (count)
                 {
-                    case (0x0F):
-                    case (0x04):
-                    case (0x05):
+                    case (byte)BootRS232Specials.STX:
+                    case (byte)BootRS232Specials.ETX:
+                    case (byte)BootRS232Specials.DLE:
                         // Add the DLE character
-                        WriteBuffer[bytestowrite] = 0x05;
+                        WriteBuffer[bytestowrite] = (byte)BootRS232Specials.DLE;
                         bytestowrite = bytestowrite + 1;
                         break;
                 }
@@ -922,7 +918,7 @@ namespace BootLoader
 
                 // ETX
                 bytestowrite = bytestowrite + 1;
-                WriteBuffer[bytestowrite] = 0x04;
+                WriteBuffer[bytestowrite] = (byte)BootRS232Specials.ETX;
                 bytestowrite = bytestowrite + 1;
             }
             else
