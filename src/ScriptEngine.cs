@@ -463,7 +463,7 @@ public class ScriptEngine : IScript
             // With MSB 38 the end is start + 19, giving 18 serial bytes at start+2 through
             // start+19. That matches the 18-character input and the 18-byte buffer in
             // EnterNewSerialNumber.
-            int EndNVRAddress = SerialNumberStartingAddress + (int)(MSB / 2);
+            int EndNVRAddress = SerialNumberStartingAddress + MSB / 2;
 
             if (!EnterNewSerialNumber(SerialNumberStartingAddress, EndNVRAddress))
             {

@@ -217,7 +217,7 @@ namespace BootLoader
                 myUsbHidDev.UseControlTransfers = true;
                 // Product ID 8 with a 64-byte input report is the only case that uses interrupt
                 // reports. Every other device uses feature reports over control transfers.
-                if (myUsbHidDev.DeviceAttributes.ProductID == (int)8)
+                if (myUsbHidDev.DeviceAttributes.ProductID == 8)
                 {
                     myUsbHidDev.UseControlTransfers = false;
                     if (myUsbHidDev.Capabilities.InputReportByteLength != 64)

@@ -121,7 +121,7 @@ namespace BootLoader
                 {
                     case 0x00:  //Data Record
                                 //Handle as data record
-                        IntAddress = (int)((256 * TempLine.Address[0]) + TempLine.Address[1]);
+                        IntAddress = (256 * TempLine.Address[0]) + TempLine.Address[1];
 
                         // Segments 0x00-0x0F map linearly into program memory; 0xF0 is EEPROM,
                         // 0x20 is the ID locations and 0x30 is config. The boot table at 0x81 was

@@ -22,7 +22,7 @@ namespace BootLoader
         {
             Length = Convert.ToByte(DataLen);
             Type = 0x00;
-            Data = new Int16[(int)DataLen];
+            Data = new Int16[DataLen];
             // Only the low 16 bits of the index are stored, because the upper bits go in separate
             // type-04 records.
             Address[0] = (Byte)(((StartIndex / 256) % 256));
@@ -42,7 +42,7 @@ namespace BootLoader
         {
             Length = Convert.ToByte(DataLen);
             Type = 0x00;
-            Data = new Int16[(int)DataLen];
+            Data = new Int16[DataLen];
             Address[0] = (Byte)(((StartIndex / 256) % 256));
             Address[1] = (Byte)((StartIndex) % 256);
             Checksum = (Byte)(DataLen + Address[0] + Address[1]);
@@ -95,7 +95,7 @@ namespace BootLoader
                 ChkSum = 256 - (ChkSum % 256);
                 
                 if ((byte)ChkSum != Checksum) MessageBox.Show("Line: " + HexEncoding.ToString(Address, false, false) + " Checksum read: " + HexEncoding.ToString(new byte[] { Checksum }, false, false) + " Checksum calculated: " + HexEncoding.ToString(new byte[] { Convert.ToByte(ChkSum) }, false, false));
-                return (((byte)ChkSum) == Checksum) ? true : false;
+                return ((byte)ChkSum) == Checksum;
             }
             catch (Exception ex)
             {

@@ -1077,7 +1077,7 @@ namespace BootLoader
                 // Enter Bootload is offered only after an image is loaded, because entry checks
                 // read flags from the image's boot info.
                 if(LastFileName != null)
-                    btnEnterBootload.Enabled = ValidPartNumber && ValidSkuNumber ? true : false;   
+                    btnEnterBootload.Enabled = ValidPartNumber && ValidSkuNumber;   
 
                 btnConnectToSlave.Enabled = true;
             }
@@ -1959,7 +1959,7 @@ namespace BootLoader
             if (booti.DeviceDetected)
             {
                 uint Response;
-                byte[] DataIn = new byte[3]{ (byte)0x00, (byte)(Address/256),(byte)Address};
+                byte[] DataIn = new byte[3]{ 0x00, (byte)(Address/256),(byte)Address};
                 Response = booti.EasyBootCommand(BootloaderBase.BootCommands.READ_EEDATA, (byte)Data.Length, DataIn, null, ref EasyBootResponseData, false);
                 if (Response == 0x01)
                 {
