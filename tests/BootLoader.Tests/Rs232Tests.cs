@@ -9,7 +9,7 @@ using Xunit;
 namespace BootLoader.Tests
 {
     /// <summary>
-    /// The jobs over RS232, through the main window against the serial stand-in on COM7.
+    /// Finding, bootloading, writing, reading and erasing over RS232, through the main window against the serial stand-in on COM7.
     /// </summary>
     public class Rs232Tests
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace BootLoader.Tests
 {
     /// <summary>
-    /// The jobs over USB, through the main window against the stand-in unit.
+    /// Finding, bootloading, writing, reading and erasing over USB, through the main window against the stand-in unit.
     /// </summary>
     public class UsbTests
     {
